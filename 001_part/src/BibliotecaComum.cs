@@ -1,0 +1,492 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Diagnostics;
+
+namespace BibliotecaComum
+{
+    public class ArquivoIni
+    {
+        private string _endereco;
+
+        private string[] _bruto;
+        private Dictionary<string, Dictionary<string, string>> _dados = new Dictionary<string, Dictionary<string, string>>();
+
+        public ArquivoIni(string endereco)
+        {
+            if (File.Exists(endereco))
+                _bruto = File.ReadAllLines(endereco);
+            else _bruto = new string[0];
+            _endereco = endereco;
+            processarBruto();
+        }
+
+        #region Métodos de processamento
+        private void processarBruto()
+        {
+            _dados.Clear();
+
+            string segmento = string.Empty;
+
+            int nlinha = 0;
+            foreach (string linha in _bruto)
+            {
+                nlinha++;
+
+                if (linha.Trim().StartsWith("["))
+                {
+                    segmento = linha.Trim().TrimStart('[').TrimEnd(']');
+                    if (!_dados.ContainsKey(segmento))
+                    {
+                        _dados.Add(segmento, new Dictionary<string, string>());
+                    }
+
+                }
+                else
+                {
+                    string[] itens = linha.Split('=');
+                    if (itens.Length != 2)
+                        throw new FormatException("Formato inválido na linha " + nlinha.ToString().Trim());
+                    _dados[segmento].Add(itens[0], itens[1]);
+                }
+            }
+        }
+
+        private void gerarBruto()
+        {
+            List<string> lista = new List<string>();
+            foreach (KeyValuePair<string, Dictionary<string, string>> kpp in _dados)
+            {
+                lista.Add("[" + kpp.Key + "]");
+                foreach (KeyValuePair<string, string> kpd in kpp.Value)
+                {
+                    if ((kpd.Key == null) | (kpd.Value == null))
+                        continue;
+                    lista.Add(kpd.Key + "=" + kpd.Value);
+                }
+            }
+            _bruto = lista.ToArray();
+        }
+        #endregion
+
+        public void ImportarBruto(string[] bruto)
+        {
+            _bruto = bruto;
+            processarBruto();
+        }
+
+        public string[] ExportarBruto()
+        {
+            string[] temp = new string[_bruto.Length];
+            Array.Copy(_bruto, temp, _bruto.Length);
+            return temp;
+        }
+
+        #region Métodos de interface
+
+        public ArquivoIni Duplicar(string novoEndereco)
+        {
+            ArquivoIni aini = new ArquivoIni(novoEndereco);
+            aini.ImportarBruto(_bruto);
+            return aini;
+        }
+
+        public string[] Listar(string segmento)
+        {
+            if (_dados.ContainsKey(segmento))
+            {
+                List<string> listaretorno = new List<string>();
+                listaretorno.AddRange(_dados[segmento].Keys);
+                return listaretorno.ToArray();
+            }
+            return new string[0];
+        }
+
+        public string Ler(string segmento, string chave, string definirValorSeNaoExiste)
+        {
+            if (_dados.ContainsKey(segmento) && _dados[segmento].ContainsKey(chave))
+            {
+                return _dados[segmento][chave];
+            }
+            else
+            {
+                Gravar(segmento, chave, definirValorSeNaoExiste);
+                return definirValorSeNaoExiste;
+            }
+        }
+
+        public void Gravar(string segmento, string chave, string valor)
+        {
+            if (!_dados.ContainsKey(segmento)) _dados.Add(segmento, new Dictionary<string, string>());
+            if (!_dados[segmento].ContainsKey(chave))
+                _dados[segmento].Add(chave, valor);
+            else _dados[segmento][chave] = valor;
+        }
+
+        public void Remover(string segmento, string chave)
+        {
+            if (!_dados.ContainsKey(segmento)) _dados.Add(segmento, new Dictionary<string, string>());
+            if (_dados[segmento].ContainsKey(chave))
+            {
+                _dados[segmento].Remove(chave);
+            }
+        }
+
+        #endregion
+
+        public void SalvarArquivo()
+        {
+            gerarBruto();
+            File.WriteAllLines(_endereco, _bruto);
+        }
+    }
+    
+    public enum AcaoArquivo
+    {
+        Nenhuma         = 0,
+        CompilarAssembly= 1,
+        CompilarTraducao= 2
+    }
+
+    public enum TipoDeProjeto
+    {
+        BinarioSimples,
+        BinarioDOS,
+        ProgramaHUSIS,
+        Nenhum
+    }
+
+    public class Projeto
+    {
+        private string _enderecoDir;
+        private string _enderecoCfg;
+        private ArquivoIni _ini;
+        private bool _existia;
+
+        public Projeto(string diretorio)
+        {
+            _enderecoDir = diretorio;
+            if (!Directory.Exists(diretorio))
+            {
+                Directory.CreateDirectory(diretorio);
+            }
+            _enderecoCfg = Path.Combine(diretorio, "projeto.hpj");
+            _existia = File.Exists(_enderecoCfg);
+            _ini = new ArquivoIni(_enderecoCfg);
+        }
+
+        public bool Existia
+        {
+            get { return _existia; }
+        }
+
+        public string EnderecoDiretorio
+        {
+            get { return _enderecoDir; }
+        }
+
+        public string ArquivoConfiguracao
+        {
+            get {
+                return Path.GetFileName(_enderecoCfg);
+            }
+        }
+
+        public string Caminho(string arquivo)
+        {
+            return Path.Combine(_enderecoDir, arquivo);
+        }
+
+        public string Extensao(string arquivo)
+        {
+            return Path.GetExtension(arquivo).ToLower().Replace(".", string.Empty);
+        }
+
+        #region Propriedades do projeto
+        public string Nome
+        {
+            get { return _ini.Ler("Projeto", "Nome", "Sem nome"); }
+            set { _ini.Gravar("Projeto", "Nome", value); }
+        }
+
+        public string Montador
+        {
+            get { return _ini.Ler("Projeto", "Montador", "osasm"); }
+            set { _ini.Gravar("Projeto", "Montador", value); }
+        }
+
+        public TipoDeProjeto Tipo
+        {
+            get {
+                switch (_ini.Ler("Projeto", "Tipo", "husis"))
+                { 
+                    case "husis":       return TipoDeProjeto.ProgramaHUSIS;
+                    case "bin":         return TipoDeProjeto.BinarioSimples;
+                    case "com":         return TipoDeProjeto.BinarioDOS;
+                    case "nenhum":      return TipoDeProjeto.Nenhum;
+                }
+                throw new NotImplementedException("Tipo de Projeto não suportado");
+            }
+            set { 
+                string s = string.Empty;
+                switch (value)
+                { 
+                    case TipoDeProjeto.BinarioSimples:  s="bin"; break;
+                    case TipoDeProjeto.ProgramaHUSIS:   s="husis"; break;
+                    case TipoDeProjeto.BinarioDOS:      s="com"; break;
+                    case TipoDeProjeto.Nenhum:          s="nenhum"; break;
+                }
+                _ini.Gravar("Projeto", "Tipo", s); 
+            }
+        }
+
+        public bool TipoHusis
+        {
+            get { return Tipo == TipoDeProjeto.ProgramaHUSIS; }
+            set { if (value) Tipo = TipoDeProjeto.ProgramaHUSIS; }
+        }
+
+        public bool TipoBinario
+        {
+            get { return Tipo == TipoDeProjeto.BinarioSimples; }
+            set { if (value) Tipo = TipoDeProjeto.BinarioSimples; }
+        }
+
+        public bool TipoBinarioDOS
+        {
+            get { return Tipo == TipoDeProjeto.BinarioDOS; }
+            set { if (value) Tipo = TipoDeProjeto.BinarioDOS; }
+        }
+        
+        public string RotinaInicial
+        {
+            get { return _ini.Ler("Projeto", "RotinaInicial", null); }
+            set { _ini.Gravar("Projeto", "RotinaInicial", value); }
+        }
+
+        public string ArquivoPrincipal
+        {
+            get { return _ini.Ler("Projeto", "Arquivo", null); }
+            set { _ini.Gravar("Projeto", "Arquivo", value); }
+        }
+
+        public string ExtensaoAssembly
+        {
+            get { return _ini.Ler("Projeto", "ExtensaoAssembly", "s"); }
+            set { _ini.Gravar("Projeto", "ExtensaoAssembly", value); }
+        }
+
+        public string ComandoExterno
+        {
+            get { return _ini.Ler("Projeto", "Externo", null); }
+            set { _ini.Gravar("Projeto", "Externo", value); }
+        }
+        #endregion
+
+        #region Subprojetos
+        public string[] SubProjetos
+        {
+            get
+            {
+                return _ini.Listar("SubProjetos");
+            }
+        }
+
+        public void AdicionarSubProjeto(string sub)
+        {
+            _ini.Gravar("SubProjetos", sub, "COMPILAR");
+        }
+
+        public void RemoverSubProjeto(string sub)
+        {
+            _ini.Remover("SubProjetos", sub);
+        }
+
+        public string LerSubProjeto(string sub)
+        {
+            return _ini.Ler("SubProjetos", sub, string.Empty);
+        }
+        #endregion
+
+        #region Arquivos
+        public string[] Arquivos
+        {
+            get
+            {
+                return _ini.Listar("Arquivos");
+            }
+        }
+
+        public AcaoArquivo ParaAcaoArquivo(string acao)
+        {
+            switch (acao.ToLower().Trim())
+            {
+                case "": return AcaoArquivo.Nenhuma;
+                case "asm": return AcaoArquivo.CompilarAssembly;
+                case "trad": return AcaoArquivo.CompilarTraducao;
+            }
+            throw new NotImplementedException("Ação de arquivo não implementada");
+        }
+
+        public string DeAcaoArquivo(AcaoArquivo acao)
+        {
+            switch (acao)
+            {
+                case AcaoArquivo.Nenhuma: return string.Empty;
+                case AcaoArquivo.CompilarAssembly:return "asm";
+                case AcaoArquivo.CompilarTraducao:return "trad";
+            }
+            throw new NotImplementedException("Ação de arquivo não implementada");
+        }
+
+        public void Adicionar(string arquivo, AcaoArquivo acao)
+        {
+            _ini.Gravar("Arquivos", arquivo, DeAcaoArquivo(acao));
+        }
+
+        public AcaoArquivo LerAcaoArquivo(string arquivo)
+        { 
+            return ParaAcaoArquivo(_ini.Ler("Arquivos", arquivo, string.Empty)); 
+        }
+
+        public void GravarAcaoArquivo(string arquivo, AcaoArquivo acao)
+        { 
+             _ini.Gravar("Arquivos", arquivo, DeAcaoArquivo(acao)); 
+        }
+
+        public void Remover(string arquivo)
+        {
+            _ini.Remover("Arquivos", arquivo);
+        }
+        #endregion
+
+        public void Salvar()
+        {
+            _ini.SalvarArquivo();
+        }
+
+        #region Compilação
+        /// <summary>
+        /// Compila o projeto especificado
+        /// </summary>
+        /// <param name="saida">Objeto que recebe as mensagens de compilação do projeto</param>
+        /// <param name="enderecoExe">Endereço do executável principal</param>
+        public bool Compilar(ISaidaCompilacao saida, string enderecoExe, string tradCompilandoProjeto, string tradNaoEncontrado, string asmProg)
+        {
+            foreach (string ss in SubProjetos)
+            {
+                if (LerSubProjeto(ss) == "COMPILAR")
+                {
+                    saida.EscreverNL("+-"+new string('-',ss.Length)+"-+");
+                    saida.EscreverNL("| "+ss+" |");
+                    saida.EscreverNL("+-"+new string('-',ss.Length)+"-+");
+                    Projeto subproj = new Projeto(Caminho(ss));
+                    saida.EscreverNL(subproj.EnderecoDiretorio);
+                    if (!subproj.Existia)
+                    {
+                        string enderproj = string.Format(tradNaoEncontrado, Path.GetFileName(ss));
+                        saida.Erro(enderproj);
+                        return false;
+                    }
+                    if (subproj.Compilar(saida, enderecoExe, tradCompilandoProjeto, tradNaoEncontrado, asmProg) == false)
+                        return false;
+                }
+            }
+
+            saida.EscreverNL(tradCompilandoProjeto + Nome);
+
+            string arqtxt = string.Empty;
+            string extensao = "com";
+            string prebin = string.Empty;
+            string posbin = string.Empty;
+
+            foreach (string ss in Arquivos)
+            {
+                if (LerAcaoArquivo(ss) == AcaoArquivo.CompilarAssembly)
+                {
+                    if (ss == ArquivoPrincipal)
+                        arqtxt = "%include \"" + ss + "\"" + Environment.NewLine + arqtxt;
+                    else arqtxt += "%include \"" + ss + "\"" + Environment.NewLine;
+                }
+            }
+            switch (Tipo)
+            {
+                case TipoDeProjeto.BinarioSimples:
+                    extensao = "sys";
+                    prebin = "prebin.asm";
+                    posbin = "posbin.asm";
+                    break;
+                case TipoDeProjeto.BinarioDOS:
+                    extensao = "com";
+                    prebin = "predos.asm";
+                    posbin = "posdos.asm";
+                    break;
+                case TipoDeProjeto.ProgramaHUSIS:
+                    extensao = "prg";
+                    prebin = "prehusis.asm";
+                    posbin = "poshusis.asm";
+                    break;
+                case TipoDeProjeto.Nenhum:
+                    return true;
+            }
+            string binario = File.ReadAllText(Path.Combine(Path.GetDirectoryName(enderecoExe), prebin));
+            string binario2 = File.ReadAllText(Path.Combine(Path.GetDirectoryName(enderecoExe),posbin));
+            binario = binario.Replace("[ROTINAINICIAL]", RotinaInicial);
+            binario2 = binario2.Replace("[ROTINAINICIAL]", RotinaInicial);
+            File.WriteAllText(Path.Combine(EnderecoDiretorio, "projeto.asm"), binario + Environment.NewLine + arqtxt + Environment.NewLine + binario2);
+            if (!File.Exists(asmProg))
+            {
+                string enderproj= string.Format(tradNaoEncontrado, Path.GetFileName(asmProg));
+                saida.Erro(enderproj);
+                return false;
+            }
+            saida.ArquivoExecutavel(Path.Combine(EnderecoDiretorio, "projeto." + extensao));
+            ProcessStartInfo pi = new ProcessStartInfo(asmProg, " -f bin -o projeto." + extensao + " projeto.asm");
+            saida.EscreverNL("cd \"" + EnderecoDiretorio + "\"");
+            saida.EscreverNL(pi.FileName + " " + pi.Arguments);
+            pi.WorkingDirectory = EnderecoDiretorio;
+            pi.RedirectStandardOutput = true;
+            pi.RedirectStandardError = true;
+            pi.UseShellExecute = false;
+            pi.CreateNoWindow = true;
+
+            saida.AtualizarInterface();
+            Process all = Process.Start(pi);
+            char[] rz = new char[2048];
+            int count;
+            bool hasAllOk = true;
+            for (; ; )
+            {
+                while ((count = all.StandardOutput.Read(rz, 0, rz.Length)) > 0)
+                {
+                    saida.Escrever(new string(rz, 0, count));
+                    System.Threading.Thread.Sleep(100);
+                    saida.AtualizarInterface();
+                }
+                while ((count = all.StandardError.Read(rz, 0, rz.Length)) > 0)
+                {
+                    hasAllOk = false;
+                    saida.Retorno(new string(rz, 0, count));
+                    System.Threading.Thread.Sleep(100);
+                    saida.AtualizarInterface();
+                }
+                System.Threading.Thread.Sleep(100);
+                saida.AtualizarInterface();
+                if (all.HasExited)
+                    break;
+            }
+            return hasAllOk;
+        }
+        #endregion
+    }
+
+    public interface ISaidaCompilacao
+    { 
+        void Escrever(string txt);
+        void EscreverNL(string txt);
+        void Retorno(string txt);
+        void AtualizarInterface();
+        void ArquivoExecutavel(string arq);
+        void Erro(string msg);
+    }
+}
