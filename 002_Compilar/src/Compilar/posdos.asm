@@ -1,0 +1,1 @@
+; Fim do projeto

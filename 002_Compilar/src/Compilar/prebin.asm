@@ -1,0 +1,4 @@
+; Cabeçalho de binário simples (projeto.sys)
+bits 16
+org 0
+jmp [ROTINAINICIAL]
