@@ -58,7 +58,7 @@ namespace Testes
             pi.RedirectStandardError = true;
             using (Process p = Process.Start(pi))
             {
-                var erro = p.StandardError.ReadToEndAsync();
+                System.Threading.Tasks.Task<string> erro = p.StandardError.ReadToEndAsync();
                 string saida = p.StandardOutput.ReadToEnd();
                 p.WaitForExit();
                 return new string[] { saida, erro.Result };
