@@ -24,12 +24,11 @@ namespace Testes
         }
 
         #region Auxiliares
-        private string Escrever(string arquivo, params string[] linhas)
+        private void Escrever(string arquivo, params string[] linhas)
         {
             string endereco = Path.Combine(_dir, arquivo);
             Directory.CreateDirectory(Path.GetDirectoryName(endereco));
             File.WriteAllLines(endereco, linhas);
-            return endereco;
         }
 
         private void EscreverProjeto(string tipo)
