@@ -58,9 +58,10 @@ namespace Testes
             using (Process p = Process.Start(pi))
             {
                 System.Threading.Tasks.Task<string> erro = p.StandardError.ReadToEndAsync();
-                string saida = p.StandardOutput.ReadToEnd();
-                p.WaitForExit();
-                return new string[] { saida, erro.Result };
+                System.Threading.Tasks.Task<string> saida = p.StandardOutput.ReadToEndAsync();
+                if (!p.WaitForExit(60000))
+                    p.Kill(true);
+                return new string[] { saida.Result, erro.Result };
             }
         }
         #endregion
@@ -97,9 +98,15 @@ namespace Testes
         public void ErrosDoMontador()
         {
             EscreverProjeto("com");
-            Escrever("proj/lib.asm", "Ajuda:", "    instrucaoinvalida ax");
+            // Mais erros do que cabem no buffer do pipe.
+            string[] linhas = new string[1500];
+            linhas[0] = "Ajuda:";
+            for (int i = 1; i < linhas.Length; i++)
+                linhas[i] = "    instrucaoinvalida ax";
+            Escrever("proj/lib.asm", linhas);
             string[] r = Executar("proj");
             Assert.Contains("lib.asm:2: error", r[1]);
+            Assert.Contains("lib.asm:1500: error", r[1]);
             Assert.False(File.Exists(Path.Combine(_dir, "proj/projeto.com")));
 
             Escrever("hcadd.cfg", "[ASM]", "EXE=" + Path.Combine(_dir, "naoexiste"));

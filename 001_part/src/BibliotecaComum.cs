@@ -452,6 +452,8 @@ namespace BibliotecaComum
 
             saida.AtualizarInterface();
             Process all = Process.Start(pi);
+            System.Threading.Tasks.Task<string> lerErros = all.StandardError.ReadToEndAsync();
+            StringReader erros = null;
             char[] rz = new char[2048];
             int count;
             bool hasAllOk = true;
@@ -463,7 +465,9 @@ namespace BibliotecaComum
                     System.Threading.Thread.Sleep(100);
                     saida.AtualizarInterface();
                 }
-                while ((count = all.StandardError.Read(rz, 0, rz.Length)) > 0)
+                if (erros == null)
+                    erros = new StringReader(lerErros.Result);
+                while ((count = erros.Read(rz, 0, rz.Length)) > 0)
                 {
                     hasAllOk = false;
                     saida.Retorno(new string(rz, 0, count));
