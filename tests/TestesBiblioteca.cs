@@ -40,6 +40,7 @@ namespace Testes
             projeto.Nome = "Teste";
             projeto.Tipo = TipoDeProjeto.BinarioDOS;
             projeto.ArquivoPrincipal = "main.asm";
+            projeto.ComandoExterno = "make A=1";
             projeto.Adicionar("main.asm", AcaoArquivo.CompilarAssembly);
             projeto.Adicionar("textos.txt", AcaoArquivo.CompilarTraducao);
             projeto.Adicionar("leiame.txt", AcaoArquivo.Nenhuma);
@@ -53,6 +54,7 @@ namespace Testes
             Assert.Equal("Teste", lido.Nome);
             Assert.Equal(TipoDeProjeto.BinarioDOS, lido.Tipo);
             Assert.Equal("main.asm", lido.ArquivoPrincipal);
+            Assert.Equal("make A=1", lido.ComandoExterno);
             Assert.Equal(new string[] { "main.asm", "textos.txt", "leiame.txt" }, lido.Arquivos);
             Assert.Equal(AcaoArquivo.CompilarAssembly, lido.LerAcaoArquivo("main.asm"));
             Assert.Equal(AcaoArquivo.CompilarTraducao, lido.LerAcaoArquivo("textos.txt"));
@@ -78,8 +80,8 @@ namespace Testes
         public void FormatosInvalidos()
         {
             ArquivoIni ini = new ArquivoIni(Path.Combine(_dir, "x.ini"));
-            FormatException e = Assert.Throws<FormatException>(() => ini.ImportarBruto(new string[] { "[A]", "b=1", "sem igual" }));
-            Assert.EndsWith("linha 3", e.Message);
+            FormatException e = Assert.Throws<FormatException>(() => ini.ImportarBruto(new string[] { "[A]", "b=1", "", "sem igual" }));
+            Assert.EndsWith("linha 4", e.Message);
 
             Directory.CreateDirectory(_dir);
             File.WriteAllLines(Path.Combine(_dir, "projeto.hpj"), new string[] { "[Projeto]", "Tipo=exe" });

@@ -33,6 +33,8 @@ namespace BibliotecaComum
             {
                 nlinha++;
 
+                if (linha.Trim().Length == 0)
+                    continue;
                 if (linha.Trim().StartsWith("["))
                 {
                     segmento = linha.Trim().TrimStart('[').TrimEnd(']');
@@ -44,7 +46,7 @@ namespace BibliotecaComum
                 }
                 else
                 {
-                    string[] itens = linha.Split('=');
+                    string[] itens = linha.Split(new char[] { '=' }, 2);
                     if (itens.Length != 2)
                         throw new FormatException("Formato inválido na linha " + nlinha.ToString().Trim());
                     _dados[segmento].Add(itens[0], itens[1]);
