@@ -87,5 +87,15 @@ namespace Testes
             File.WriteAllLines(Path.Combine(_dir, "projeto.hpj"), new string[] { "[Projeto]", "Tipo=exe" });
             Assert.Throws<NotImplementedException>(() => new Projeto(_dir).Tipo);
         }
+
+        [Fact]
+        public void DuplicarComAlteracoesNaoSalvas()
+        {
+            ArquivoIni ini = new ArquivoIni(Path.Combine(_dir, "x.ini"));
+            ini.Gravar("A", "b", "1");
+            ArquivoIni copia = ini.Duplicar(Path.Combine(_dir, "y.ini"));
+            copia.Gravar("A", "c", "2");
+            Assert.Equal(new string[] { "[A]", "b=1", "c=2" }, copia.ExportarBruto());
+        }
     }
 }

@@ -79,6 +79,7 @@ namespace BibliotecaComum
 
         public string[] ExportarBruto()
         {
+            gerarBruto();
             string[] temp = new string[_bruto.Length];
             Array.Copy(_bruto, temp, _bruto.Length);
             return temp;
@@ -88,6 +89,7 @@ namespace BibliotecaComum
 
         public ArquivoIni Duplicar(string novoEndereco)
         {
+            gerarBruto();
             ArquivoIni aini = new ArquivoIni(novoEndereco);
             aini.ImportarBruto(_bruto);
             return aini;
