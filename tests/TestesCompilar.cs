@@ -92,6 +92,8 @@ namespace Testes
         {
             Assert.Contains("Usage: Compilar [Project's Path] [/PAUSA]", Executar()[0]);
             Assert.Contains("Project not found.", Executar("vazio")[1]);
+            // Um arquivo sem pasta no endereço: a pasta é a atual.
+            Assert.Contains("Project not found.", Executar("hcadd.cfg")[1]);
         }
 
         [Fact]

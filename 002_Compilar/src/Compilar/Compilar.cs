@@ -24,7 +24,7 @@ namespace Compilar
 
             string Dir = args[0];            
             if (File.Exists(Dir))
-                Dir = Path.GetDirectoryName(Dir);
+                Dir = Path.GetDirectoryName(Path.GetFullPath(Dir));
 
             Projeto projeto = new Projeto(Dir);
             
