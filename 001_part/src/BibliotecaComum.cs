@@ -89,9 +89,8 @@ namespace BibliotecaComum
 
         public ArquivoIni Duplicar(string novoEndereco)
         {
-            gerarBruto();
             ArquivoIni aini = new ArquivoIni(novoEndereco);
-            aini.ImportarBruto(_bruto);
+            aini.ImportarBruto(ExportarBruto());
             return aini;
         }
 
