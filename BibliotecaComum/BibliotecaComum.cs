@@ -376,18 +376,18 @@ namespace BibliotecaComum
         /// <param name="enderecoExe">Endereço do executável principal</param>
         public bool Compilar(ISaidaCompilacao saida, string enderecoExe, string tradCompilandoProjeto, string tradNaoEncontrado, string asmProg)
         {
-            foreach (string ss in SubProjetos)
+            foreach (string sub in SubProjetos)
             {
-                if (LerSubProjeto(ss) == "COMPILAR")
+                if (LerSubProjeto(sub) == "COMPILAR")
                 {
-                    saida.EscreverNL("+-"+new string('-',ss.Length)+"-+");
-                    saida.EscreverNL("| "+ss+" |");
-                    saida.EscreverNL("+-"+new string('-',ss.Length)+"-+");
-                    Projeto subproj = new Projeto(Caminho(ss));
+                    saida.EscreverNL("+-"+new string('-',sub.Length)+"-+");
+                    saida.EscreverNL("| "+sub+" |");
+                    saida.EscreverNL("+-"+new string('-',sub.Length)+"-+");
+                    Projeto subproj = new Projeto(Caminho(sub));
                     saida.EscreverNL(subproj.EnderecoDiretorio);
                     if (!subproj.Existia)
                     {
-                        string enderproj = string.Format(tradNaoEncontrado, Path.GetFileName(ss));
+                        string enderproj = string.Format(tradNaoEncontrado, Path.GetFileName(sub));
                         saida.Erro(enderproj);
                         return false;
                     }
@@ -403,13 +403,13 @@ namespace BibliotecaComum
             string prebin = string.Empty;
             string posbin = string.Empty;
 
-            foreach (string ss in Arquivos)
+            foreach (string arquivo in Arquivos)
             {
-                if (LerAcaoArquivo(ss) == AcaoArquivo.CompilarAssembly)
+                if (LerAcaoArquivo(arquivo) == AcaoArquivo.CompilarAssembly)
                 {
-                    if (ss == ArquivoPrincipal)
-                        arqtxt = "%include \"" + ss + "\"" + Environment.NewLine + arqtxt;
-                    else arqtxt += "%include \"" + ss + "\"" + Environment.NewLine;
+                    if (arquivo == ArquivoPrincipal)
+                        arqtxt = "%include \"" + arquivo + "\"" + Environment.NewLine + arqtxt;
+                    else arqtxt += "%include \"" + arquivo + "\"" + Environment.NewLine;
                 }
             }
             switch (Tipo)
