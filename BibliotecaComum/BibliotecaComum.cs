@@ -454,32 +454,32 @@ namespace BibliotecaComum
             pi.CreateNoWindow = true;
 
             saida.AtualizarInterface();
-            Process all = Process.Start(pi);
-            System.Threading.Tasks.Task<string> lerErros = all.StandardError.ReadToEndAsync();
+            Process processo = Process.Start(pi);
+            System.Threading.Tasks.Task<string> lerErros = processo.StandardError.ReadToEndAsync();
             StringReader erros = null;
-            char[] rz = new char[2048];
+            char[] buffer = new char[2048];
             int count;
             bool hasAllOk = true;
             for (; ; )
             {
-                while ((count = all.StandardOutput.Read(rz, 0, rz.Length)) > 0)
+                while ((count = processo.StandardOutput.Read(buffer, 0, buffer.Length)) > 0)
                 {
-                    saida.Escrever(new string(rz, 0, count));
+                    saida.Escrever(new string(buffer, 0, count));
                     System.Threading.Thread.Sleep(100);
                     saida.AtualizarInterface();
                 }
                 if (erros == null)
                     erros = new StringReader(lerErros.Result);
-                while ((count = erros.Read(rz, 0, rz.Length)) > 0)
+                while ((count = erros.Read(buffer, 0, buffer.Length)) > 0)
                 {
                     hasAllOk = false;
-                    saida.Retorno(new string(rz, 0, count));
+                    saida.Retorno(new string(buffer, 0, count));
                     System.Threading.Thread.Sleep(100);
                     saida.AtualizarInterface();
                 }
                 System.Threading.Thread.Sleep(100);
                 saida.AtualizarInterface();
-                if (all.HasExited)
+                if (processo.HasExited)
                     break;
             }
             return hasAllOk;
