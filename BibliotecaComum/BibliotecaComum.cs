@@ -387,8 +387,7 @@ namespace BibliotecaComum
                     saida.EscreverNL(subproj.EnderecoDiretorio);
                     if (!subproj.Existia)
                     {
-                        string enderproj = string.Format(tradNaoEncontrado, Path.GetFileName(sub));
-                        saida.Erro(enderproj);
+                        saida.Erro(string.Format(tradNaoEncontrado, Path.GetFileName(sub)));
                         return false;
                     }
                     if (subproj.Compilar(saida, enderecoExe, tradCompilandoProjeto, tradNaoEncontrado, asmProg) == false)
@@ -439,8 +438,7 @@ namespace BibliotecaComum
             File.WriteAllText(Path.Combine(EnderecoDiretorio, "projeto.asm"), binario + Environment.NewLine + arqtxt + Environment.NewLine + binario2);
             if (!File.Exists(asmProg))
             {
-                string enderproj= string.Format(tradNaoEncontrado, Path.GetFileName(asmProg));
-                saida.Erro(enderproj);
+                saida.Erro(string.Format(tradNaoEncontrado, Path.GetFileName(asmProg)));
                 return false;
             }
             saida.ArquivoExecutavel(Path.Combine(EnderecoDiretorio, "projeto." + extensao));
