@@ -431,11 +431,11 @@ namespace BibliotecaComum
                 case TipoDeProjeto.Nenhum:
                     return true;
             }
-            string binario = File.ReadAllText(Path.Combine(Path.GetDirectoryName(enderecoExe), prebin));
-            string binario2 = File.ReadAllText(Path.Combine(Path.GetDirectoryName(enderecoExe),posbin));
-            binario = binario.Replace("[ROTINAINICIAL]", RotinaInicial);
-            binario2 = binario2.Replace("[ROTINAINICIAL]", RotinaInicial);
-            File.WriteAllText(Path.Combine(EnderecoDiretorio, "projeto.asm"), binario + Environment.NewLine + arqtxt + Environment.NewLine + binario2);
+            string textoPre = File.ReadAllText(Path.Combine(Path.GetDirectoryName(enderecoExe), prebin));
+            string textoPos = File.ReadAllText(Path.Combine(Path.GetDirectoryName(enderecoExe),posbin));
+            textoPre = textoPre.Replace("[ROTINAINICIAL]", RotinaInicial);
+            textoPos = textoPos.Replace("[ROTINAINICIAL]", RotinaInicial);
+            File.WriteAllText(Path.Combine(EnderecoDiretorio, "projeto.asm"), textoPre + Environment.NewLine + arqtxt + Environment.NewLine + textoPos);
             if (!File.Exists(asmProg))
             {
                 saida.Erro(string.Format(tradNaoEncontrado, Path.GetFileName(asmProg)));
