@@ -48,7 +48,7 @@ namespace BibliotecaComum
                 {
                     string[] itens = linha.Split(new char[] { '=' }, 2);
                     if (itens.Length != 2)
-                        throw new FormatException("Formato inválido na linha " + nlinha.ToString().Trim());
+                        throw new FormatException("Formato inválido na linha " + nlinha);
                     _dados[segmento].Add(itens[0], itens[1]);
                 }
             }
