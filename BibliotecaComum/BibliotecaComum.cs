@@ -57,14 +57,14 @@ namespace BibliotecaComum
         private void gerarBruto()
         {
             List<string> lista = new List<string>();
-            foreach (KeyValuePair<string, Dictionary<string, string>> kpp in _dados)
+            foreach (KeyValuePair<string, Dictionary<string, string>> segmento in _dados)
             {
-                lista.Add("[" + kpp.Key + "]");
-                foreach (KeyValuePair<string, string> kpd in kpp.Value)
+                lista.Add("[" + segmento.Key + "]");
+                foreach (KeyValuePair<string, string> item in segmento.Value)
                 {
-                    if ((kpd.Key == null) | (kpd.Value == null))
+                    if ((item.Key == null) | (item.Value == null))
                         continue;
-                    lista.Add(kpd.Key + "=" + kpd.Value);
+                    lista.Add(item.Key + "=" + item.Value);
                 }
             }
             _bruto = lista.ToArray();
